@@ -1,0 +1,47 @@
+using DotNetty.Buffers;
+using DotNetty.Codecs;
+using DotNetty.Transport.Channels;
+using System;
+using System.Collections.Generic;
+using DRAVEVIA.CIU.Common;
+using DRAVEVIA.CIU.Logging;
+using DRAVEVIA.CIU.Message;
+
+
+namespace DRAVEVIA.CIU.Channels
+{
+    /// <summary>
+    /// Turns whatever bytes arrive in one read into a ConsoleMsg. This pipeline has no frame
+    /// decoder in front of it.
+    /// </summary>
+    public class ConsoleMsgDecoder : ByteToMessageDecoder
+    {
+        public HexDumpType HexDumpBuffer { get; set; }
+        public CiuLogger Logger { get; set; }
+
+        protected override void Decode(IChannelHandlerContext context, IByteBuffer input, List<object> output)
+        {
+            // Logs before parsing so the raw input is kept when parsing fails.
+            Logger.Info("Receive:" + input.HexDump(HexDumpBuffer));
+            try
+            {
+                output.Add(ConsoleMsg.Create(input));
+            }
+            catch (DecoderException e)
+            {
+                // Passed down the pipeline for the channel handler to act on.
+                context.FireExceptionCaught(e);
+            }
+            catch (Exception e)
+            {
+                // Other exceptions are wrapped as DecoderException for a single handling path.
+                context.FireExceptionCaught(new DecoderException(e.Message, e));
+            }
+            finally
+            {
+                // Discards unread bytes so the next read starts from empty input.
+                input.Clear();
+            }
+        }
+    }
+}
