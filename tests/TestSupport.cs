@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using DotNetty.Transport.Channels;
+using DRAVEVIA.CIU.Common;
+using DRAVEVIA.CIU.Logging;
+
+namespace DRAVEVIA.CIU.Channels.Tests
+{
+    internal static class TestSupport
+    {
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static async Task<T> StartServer<T>(ServerRecorder handler, int port = 0, bool useLibuv = false) where T : TcpServerChannel, new()
+        {
+            var server = new T { Port = port == 0 ? FreePort() : port, UseLibuv = useLibuv, HexDumpDecoderBuffer = HexDumpType.Hex, ChannelHandler = handler, Logger = new CiuLogger() };
+            server.Initialize();
+            await server.StartAsync();
+            return server;
+        }
+
+        public static async Task<T> StartClient<T>(int port, ClientRecorder handler) where T : TcpClientChannel, new()
+        {
+            var client = new T { Host = "127.0.0.1", Port = port, HexDumpDecoderBuffer = HexDumpType.Hex, ChannelHandler = handler, Logger = new CiuLogger() };
+            client.Initialize();
+            await client.StartAsync();
+            return client;
+        }
+
+        /// <summary>
+        /// Polls until the condition holds or the deadline passes.
+        /// </summary>
+        public static async Task<bool> Eventually(Func<bool> condition, int timeoutMilliseconds = 5000)
+        {
+            DateTime deadline = DateTime.Now.AddMilliseconds(timeoutMilliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline)
+                {
+                    return false;
+                }
+
+                await Task.Delay(20);
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// A frame: 4 header bytes, the big-endian length, then the body.
+        /// </summary>
+        public static byte[] Frame(byte[] header, byte[] body, bool lengthCountsWholeFrame)
+        {
+            int length = lengthCountsWholeFrame ? 6 + body.Length : body.Length;
+            byte[] frame = new byte[6 + body.Length];
+            header.CopyTo(frame, 0);
+            frame[4] = (byte)(length >> 8);
+            frame[5] = (byte)length;
+            body.CopyTo(frame, 6);
+            return frame;
+        }
+
+        public static async Task<byte[]> ReadExactly(NetworkStream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            using var timeout = new CancellationTokenSource(5000);
+            await stream.ReadExactlyAsync(buffer, timeout.Token);
+            return buffer;
+        }
+
+        /// <summary>
+        /// True once the peer has closed the socket.
+        /// </summary>
+        public static async Task<bool> IsClosedByPeer(NetworkStream stream)
+        {
+            using var timeout = new CancellationTokenSource(5000);
+            try
+            {
+                return await stream.ReadAsync(new byte[1], timeout.Token) == 0;
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+        }
+    }
+
+    internal class ServerRecorder : ITcpServerChannelHandler
+    {
+        public int Starts;
+        public int Stops;
+        public int Inactives;
+        public ConcurrentQueue<IChannelId> Clients = new ConcurrentQueue<IChannelId>();
+        public ConcurrentQueue<object> Received = new ConcurrentQueue<object>();
+        public ConcurrentQueue<Exception> Exceptions = new ConcurrentQueue<Exception>();
+        public bool KeepOnException = true;
+
+        public void ServerStart() => Interlocked.Increment(ref Starts);
+
+        public void ServerStop() => Interlocked.Increment(ref Stops);
+
+        public void ChannelActive(IChannelHandlerContext context) => Clients.Enqueue(context.Channel.Id);
+
+        public void ChannelInactive(IChannelHandlerContext context) => Interlocked.Increment(ref Inactives);
+
+        public void ChannelReceive(IChannelHandlerContext context, object message) => Received.Enqueue(message);
+
+        public bool ChannelException(IChannelHandlerContext context, Exception exception)
+        {
+            Exceptions.Enqueue(exception);
+            return KeepOnException;
+        }
+    }
+
+    internal class ClientRecorder : ITcpClientChannelHandler
+    {
+        public int Actives;
+        public int Inactives;
+        public ConcurrentQueue<object> Received = new ConcurrentQueue<object>();
+        public ConcurrentQueue<Exception> Exceptions = new ConcurrentQueue<Exception>();
+        public bool KeepOnException = true;
+
+        public void ChannelActive(IChannelHandlerContext context) => Interlocked.Increment(ref Actives);
+
+        public void ChannelInactive(IChannelHandlerContext context) => Interlocked.Increment(ref Inactives);
+
+        public void ChannelReceive(IChannelHandlerContext context, object message) => Received.Enqueue(message);
+
+        public bool ChannelException(IChannelHandlerContext context, Exception exception)
+        {
+            Exceptions.Enqueue(exception);
+            return KeepOnException;
+        }
+    }
+
+    internal class MqRecorder : IMqClientChannelHandler
+    {
+        public int Actives;
+        public int Inactives;
+        public ConcurrentQueue<(string Topic, object Message)> Received = new ConcurrentQueue<(string, object)>();
+        public ConcurrentQueue<Exception> Exceptions = new ConcurrentQueue<Exception>();
+        public bool ThrowOnReceive;
+        public bool KeepOnException = true;
+
+        public void ChannelActive() => Interlocked.Increment(ref Actives);
+
+        public void ChannelInactive() => Interlocked.Increment(ref Inactives);
+
+        public void ChannelReceive(string topic, byte[] message) => Receive(topic, message);
+
+        public void ChannelReceive(string topic, string message) => Receive(topic, message);
+
+        public bool ChannelException(Exception exception)
+        {
+            Exceptions.Enqueue(exception);
+            return KeepOnException;
+        }
+
+        private void Receive(string topic, object message)
+        {
+            if (ThrowOnReceive)
+            {
+                throw new InvalidOperationException("Handler fails.");
+            }
+
+            Received.Enqueue((topic, message));
+        }
+    }
+}
