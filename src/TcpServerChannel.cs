@@ -5,6 +5,7 @@ using DotNetty.Transport.Channels.Sockets;
 using DotNetty.Transport.Libuv;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -580,7 +581,7 @@ namespace DRAVEVIA.CIU.Channels
                 return clients;
             }
 
-            foreach (IChannel configChannel in groups)
+            foreach (IChannel configChannel in groups.ToArray())
             {
                 clients.Add(string.Format("{0}-{1}", configChannel.Id.AsShortText(), configChannel.RemoteAddress));
             }
