@@ -13,7 +13,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
     /// <summary>
     /// One test for each protocol channel, as a caller uses it.
     /// </summary>
-    public class TcpJobTests
+    public class TcpJobTests : ChannelTests
     {
         private static readonly byte[] HeaderA = { 0x10, 0x20, 0x30, 0x40 };
         private static readonly byte[] HeaderB = { 0x50, 0x60, 0x70, 0x01 };
@@ -41,14 +41,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var handler = new ClientRecorder();
-            var client = (TcpClientChannel)Activator.CreateInstance(channelType);
-            client.Host = "127.0.0.1";
-            client.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            client.HexDumpDecoderBuffer = Common.HexDumpType.Hex;
-            client.ChannelHandler = handler;
-            client.Logger = new Logging.CiuLogger();
-            client.Initialize();
-            await client.StartAsync();
+            var client = await StartClient((TcpClientChannel)Activator.CreateInstance(channelType), ((IPEndPoint)listener.LocalEndpoint).Port, handler);
             using TcpClient peer = await listener.AcceptTcpClientAsync();
             NetworkStream stream = peer.GetStream();
 
@@ -61,8 +54,6 @@ namespace DRAVEVIA.CIU.Channels.Tests
             await client.SendMessageAsync(NewMessage(messageType, HeaderB, "answer"));
             byte[] expected = Frame(HeaderB, Encoding.ASCII.GetBytes("answer"), true);
             Assert.Equal(expected, await ReadExactly(stream, expected.Length));
-
-            await client.StopAsync();
             listener.Stop();
         }
 
@@ -72,20 +63,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         public async Task ClientAndServerExchangeMessages(Type serverType, Type clientType, Type messageType)
         {
             var serverHandler = new ServerRecorder();
-            var server = (TcpServerChannel)Activator.CreateInstance(serverType);
-            server.Port = FreePort();
-            server.ChannelHandler = serverHandler;
-            server.Logger = new Logging.CiuLogger();
-            server.Initialize();
-            await server.StartAsync();
+            var server = await StartServer((TcpServerChannel)Activator.CreateInstance(serverType), serverHandler);
             var clientHandler = new ClientRecorder();
-            var client = (TcpClientChannel)Activator.CreateInstance(clientType);
-            client.Host = "127.0.0.1";
-            client.Port = server.Port;
-            client.ChannelHandler = clientHandler;
-            client.Logger = new Logging.CiuLogger();
-            client.Initialize();
-            await client.StartAsync();
+            var client = await StartClient((TcpClientChannel)Activator.CreateInstance(clientType), server.Port, clientHandler);
 
             await Task.WhenAll(client.SendMessageAsync(NewMessage(messageType, HeaderA, "one")), client.SendMessageAsync(NewMessage(messageType, HeaderB, "two")));
             Assert.True(await Eventually(() => serverHandler.Received.Count == 2));
@@ -95,18 +75,15 @@ namespace DRAVEVIA.CIU.Channels.Tests
             await server.SendMessageAsync(serverHandler.Clients.Single(), NewMessage(messageType, HeaderB, "reply"));
             Assert.True(await Eventually(() => clientHandler.Received.Count == 1));
             AssertMessage(clientHandler.Received.Single(), messageType, HeaderB, "reply");
-
-            await client.StopAsync();
-            await server.StopAsync();
         }
 
         [Fact]
         public async Task WmsClientAndServerExchangeJsonMessages()
         {
             var serverHandler = new ServerRecorder();
-            var server = await StartServer<WmsTcpServerChannel>(serverHandler);
+            var server = await StartServer(new WmsTcpServerChannel(), serverHandler);
             var clientHandler = new ClientRecorder();
-            var client = await StartClient<WmsTcpClientChannel>(server.Port, clientHandler);
+            var client = await StartClient(new WmsTcpClientChannel(), server.Port, clientHandler);
 
             await client.SendMessageAsync(new WmsMsg { TransId = "T1", Payload = "{\"a\":1}" });
             await client.SendMessageAsync(new WmsMsg { TransId = "T2", Payload = "second" });
@@ -118,16 +95,13 @@ namespace DRAVEVIA.CIU.Channels.Tests
             Assert.True(await Eventually(() => clientHandler.Received.Count == 1));
             var reply = (WmsMsg)clientHandler.Received.Single();
             Assert.Equal(("R1", "done"), (reply.TransId, reply.Payload));
-
-            await client.StopAsync();
-            await server.StopAsync();
         }
 
         [Fact]
         public async Task RmsServerSplitsWholeFrameLengthFramesAndSends()
         {
             var handler = new ServerRecorder();
-            var server = await StartServer<RmsTcpServerChannel>(handler);
+            var server = await StartServer(new RmsTcpServerChannel(), handler);
             using var peer = new TcpClient();
             await peer.ConnectAsync(IPAddress.Loopback, server.Port);
             NetworkStream stream = peer.GetStream();
@@ -139,15 +113,13 @@ namespace DRAVEVIA.CIU.Channels.Tests
 
             await server.SendMessageAsync(handler.Clients.Single(), new RmsMsg { Header = HeaderB, Body = new byte[] { 1, 2, 3 } });
             Assert.Equal(Frame(HeaderB, new byte[] { 1, 2, 3 }, true), await ReadExactly(stream, 9));
-
-            await server.StopAsync();
         }
 
         [Fact]
         public async Task ConsoleServerTakesEachReadAsText()
         {
             var handler = new ServerRecorder();
-            var server = await StartServer<ConsoleTcpServerChannel>(handler);
+            var server = await StartServer(new ConsoleTcpServerChannel(), handler);
             using var peer = new TcpClient();
             await peer.ConnectAsync(IPAddress.Loopback, server.Port);
             NetworkStream stream = peer.GetStream();
@@ -158,15 +130,13 @@ namespace DRAVEVIA.CIU.Channels.Tests
 
             await server.SendMessageAsync(handler.Clients.Single(), new ConsoleMsg { Text = "ok" });
             Assert.Equal("ok", Encoding.ASCII.GetString(await ReadExactly(stream, 2)));
-
-            await server.StopAsync();
         }
 
         [Fact]
         public async Task VmsServerTakesEachReadAsBytes()
         {
             var handler = new ServerRecorder();
-            var server = await StartServer<VmsTcpServerChannel>(handler);
+            var server = await StartServer(new VmsTcpServerChannel(), handler);
             using var peer = new TcpClient();
             await peer.ConnectAsync(IPAddress.Loopback, server.Port);
             NetworkStream stream = peer.GetStream();
@@ -177,8 +147,6 @@ namespace DRAVEVIA.CIU.Channels.Tests
 
             await server.SendMessageAsync(handler.Clients.Single(), new VmsMsg { Data = new byte[] { 0x06, 0x07 } });
             Assert.Equal(new byte[] { 0x06, 0x07 }, await ReadExactly(stream, 2));
-
-            await server.StopAsync();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -8,6 +9,7 @@ using System.Threading.Tasks;
 using DotNetty.Transport.Channels;
 using DRAVEVIA.CIU.Common;
 using DRAVEVIA.CIU.Logging;
+using Xunit;
 
 namespace DRAVEVIA.CIU.Channels.Tests
 {
@@ -20,22 +22,6 @@ namespace DRAVEVIA.CIU.Channels.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        public static async Task<T> StartServer<T>(ServerRecorder handler, int port = 0, bool useLibuv = false) where T : TcpServerChannel, new()
-        {
-            var server = new T { Port = port == 0 ? FreePort() : port, UseLibuv = useLibuv, HexDumpDecoderBuffer = HexDumpType.Hex, ChannelHandler = handler, Logger = new CiuLogger() };
-            server.Initialize();
-            await server.StartAsync();
-            return server;
-        }
-
-        public static async Task<T> StartClient<T>(int port, ClientRecorder handler) where T : TcpClientChannel, new()
-        {
-            var client = new T { Host = "127.0.0.1", Port = port, HexDumpDecoderBuffer = HexDumpType.Hex, ChannelHandler = handler, Logger = new CiuLogger() };
-            client.Initialize();
-            await client.StartAsync();
-            return client;
         }
 
         /// <summary>
@@ -96,7 +82,55 @@ namespace DRAVEVIA.CIU.Channels.Tests
         }
     }
 
-    internal class ServerRecorder : ITcpServerChannelHandler
+    /// <summary>
+    /// Starts channels as a caller does and stops every one of them after each test, passed or failed.
+    /// </summary>
+    public abstract class ChannelTests : IAsyncLifetime
+    {
+        private readonly List<Func<Task>> m_Stops = new List<Func<Task>>();
+
+        /// <summary>
+        /// Fills in a free port (when none is set), a hex dump of what arrives, the handler and a logger.
+        /// </summary>
+        protected async Task<T> StartServer<T>(T server, ServerRecorder handler) where T : TcpServerChannel
+        {
+            server.Port = server.Port == 0 ? TestSupport.FreePort() : server.Port;
+            server.HexDumpDecoderBuffer = HexDumpType.Hex;
+            server.ChannelHandler = handler;
+            server.Logger = new CiuLogger();
+            m_Stops.Add(server.StopAsync);
+            server.Initialize();
+            await server.StartAsync();
+            return server;
+        }
+
+        protected async Task<T> StartClient<T>(T client, int port, ClientRecorder handler) where T : TcpClientChannel
+        {
+            client.Host = "127.0.0.1";
+            client.Port = port;
+            client.HexDumpDecoderBuffer = HexDumpType.Hex;
+            client.ChannelHandler = handler;
+            client.Logger = new CiuLogger();
+            m_Stops.Add(client.StopAsync);
+            client.Initialize();
+            await client.StartAsync();
+            return client;
+        }
+
+        protected void StopAfterTest(Func<Task> stop) => m_Stops.Add(stop);
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        public async Task DisposeAsync()
+        {
+            foreach (Func<Task> stop in m_Stops)
+            {
+                await stop();
+            }
+        }
+    }
+
+    public class ServerRecorder : ITcpServerChannelHandler
     {
         public int Starts;
         public int Stops;
@@ -123,7 +157,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
         }
     }
 
-    internal class ClientRecorder : ITcpClientChannelHandler
+    public class ClientRecorder : ITcpClientChannelHandler
     {
         public int Actives;
         public int Inactives;
@@ -144,7 +178,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
         }
     }
 
-    internal class MqRecorder : IMqClientChannelHandler
+    public class MqRecorder : IMqClientChannelHandler
     {
         public int Actives;
         public int Inactives;
