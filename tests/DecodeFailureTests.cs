@@ -15,10 +15,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task BadMessageReachesHandlerWhichKeepsOrClosesTheLink()
         {
-            var handler = new ServerRecorder { KeepOnException = true };
+            var handler = new TcpRecorder { KeepOnException = true };
             var server = await StartServer(new WmsTcpServerChannel(), handler);
-            using var peer = new TcpClient();
-            await peer.ConnectAsync(IPAddress.Loopback, server.Port);
+            using TcpClient peer = await ConnectPeer(server.Port);
             NetworkStream stream = peer.GetStream();
 
             await stream.WriteAsync(Encoding.ASCII.GetBytes("{\"trans_id\":1,\"payload\":\"p\"}"));

@@ -22,7 +22,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
         public async Task ClientReconnectsAfterFailedConnectAndAfterDrop()
         {
             int port = FreePort();
-            var handler = new ClientRecorder();
+            var handler = new TcpRecorder();
             var client = await StartClient(new TdspTcpClientChannel { ReconnectInterval = 2000 }, port, handler);
             Assert.False(client.IsConnected());
             await Assert.ThrowsAsync<ChannelNotActiveException>(() => client.SendMessageAsync(Message()));
@@ -47,50 +47,41 @@ namespace DRAVEVIA.CIU.Channels.Tests
             await Task.Delay(1100);
             await client.ReconnectAsync();
             Assert.True(client.IsConnected());
-            Assert.Equal(2, handler.Actives);
-            listener.Stop();
+            Assert.Equal(2, handler.Clients.Count);
         }
 
         [Fact]
         public async Task StopEndsTheLink()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var handler = new ClientRecorder();
-            var client = await StartClient(new TdspTcpClientChannel(), ((IPEndPoint)listener.LocalEndpoint).Port, handler);
-            using TcpClient peer = await listener.AcceptTcpClientAsync();
+            var handler = new TcpRecorder();
+            var client = new TdspTcpClientChannel();
+            using TcpClient peer = await StartClientWithPeer(client, handler);
 
             await client.StopAsync();
 
             Assert.True(await IsClosedByPeer(peer.GetStream()));
             Assert.False(client.IsConnected());
             Assert.True(await Eventually(() => handler.Inactives == 1));
-            listener.Stop();
         }
 
         [Fact]
         public async Task ReaderIdleTimeoutClosesTheLink()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var handler = new ClientRecorder();
-            var client = await StartClient(new AccsTcpClientChannel { ReaderIdleTime = 1 }, ((IPEndPoint)listener.LocalEndpoint).Port, handler);
-            using TcpClient peer = await listener.AcceptTcpClientAsync();
+            var handler = new TcpRecorder();
+            var client = new AccsTcpClientChannel { ReaderIdleTime = 1 };
+            using TcpClient peer = await StartClientWithPeer(client, handler);
 
             Assert.True(await IsClosedByPeer(peer.GetStream()));
             Assert.True(await Eventually(() => handler.Inactives == 1));
             Assert.False(client.IsConnected());
-            listener.Stop();
         }
 
         [Fact]
         public async Task EncodeFailureReachesHandlerAndFalseClosesTheLink()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var handler = new ClientRecorder { KeepOnException = false };
-            var client = await StartClient(new TdspTcpClientChannel(), ((IPEndPoint)listener.LocalEndpoint).Port, handler);
-            using TcpClient peer = await listener.AcceptTcpClientAsync();
+            var handler = new TcpRecorder { KeepOnException = false };
+            var client = new TdspTcpClientChannel();
+            using TcpClient peer = await StartClientWithPeer(client, handler);
 
             // The link may close before the write completes, failing the send as well.
             await Record.ExceptionAsync(() => client.SendMessageAsync(new TdspMsg { Header = null, Body = new byte[] { 1 } }));
@@ -98,7 +89,6 @@ namespace DRAVEVIA.CIU.Channels.Tests
             Assert.True(await Eventually(() => handler.Exceptions.Count == 1));
             Assert.IsType<EncoderException>(handler.Exceptions.Single());
             Assert.True(await IsClosedByPeer(peer.GetStream()));
-            listener.Stop();
         }
     }
 }

@@ -38,11 +38,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [InlineData(typeof(CnrsTcpClientChannel), typeof(CnrsMsg))]
         public async Task ClientSplitsWholeFrameLengthFramesAndSends(Type channelType, Type messageType)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var handler = new ClientRecorder();
-            var client = await StartClient((TcpClientChannel)Activator.CreateInstance(channelType), ((IPEndPoint)listener.LocalEndpoint).Port, handler);
-            using TcpClient peer = await listener.AcceptTcpClientAsync();
+            var handler = new TcpRecorder();
+            var client = (TcpClientChannel)Activator.CreateInstance(channelType);
+            using TcpClient peer = await StartClientWithPeer(client, handler);
             NetworkStream stream = peer.GetStream();
 
             byte[] frames = Frame(HeaderA, Encoding.ASCII.GetBytes("first"), true).Concat(Frame(HeaderB, Encoding.ASCII.GetBytes("second frame"), true)).ToArray();
@@ -54,7 +52,6 @@ namespace DRAVEVIA.CIU.Channels.Tests
             await client.SendMessageAsync(NewMessage(messageType, HeaderB, "answer"));
             byte[] expected = Frame(HeaderB, Encoding.ASCII.GetBytes("answer"), true);
             Assert.Equal(expected, await ReadExactly(stream, expected.Length));
-            listener.Stop();
         }
 
         [Theory]
@@ -62,9 +59,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [InlineData(typeof(TdspTcpServerChannel), typeof(TdspTcpClientChannel), typeof(TdspMsg))]
         public async Task ClientAndServerExchangeMessages(Type serverType, Type clientType, Type messageType)
         {
-            var serverHandler = new ServerRecorder();
+            var serverHandler = new TcpRecorder();
             var server = await StartServer((TcpServerChannel)Activator.CreateInstance(serverType), serverHandler);
-            var clientHandler = new ClientRecorder();
+            var clientHandler = new TcpRecorder();
             var client = await StartClient((TcpClientChannel)Activator.CreateInstance(clientType), server.Port, clientHandler);
 
             await Task.WhenAll(client.SendMessageAsync(NewMessage(messageType, HeaderA, "one")), client.SendMessageAsync(NewMessage(messageType, HeaderB, "two")));
@@ -80,9 +77,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task WmsClientAndServerExchangeJsonMessages()
         {
-            var serverHandler = new ServerRecorder();
+            var serverHandler = new TcpRecorder();
             var server = await StartServer(new WmsTcpServerChannel(), serverHandler);
-            var clientHandler = new ClientRecorder();
+            var clientHandler = new TcpRecorder();
             var client = await StartClient(new WmsTcpClientChannel(), server.Port, clientHandler);
 
             await client.SendMessageAsync(new WmsMsg { TransId = "T1", Payload = "{\"a\":1}" });
@@ -100,10 +97,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task RmsServerSplitsWholeFrameLengthFramesAndSends()
         {
-            var handler = new ServerRecorder();
+            var handler = new TcpRecorder();
             var server = await StartServer(new RmsTcpServerChannel(), handler);
-            using var peer = new TcpClient();
-            await peer.ConnectAsync(IPAddress.Loopback, server.Port);
+            using TcpClient peer = await ConnectPeer(server.Port);
             NetworkStream stream = peer.GetStream();
 
             await stream.WriteAsync(Frame(HeaderA, Encoding.ASCII.GetBytes("rms one"), true).Concat(Frame(HeaderB, new byte[] { 0, 255 }, true)).ToArray());
@@ -118,10 +114,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task ConsoleServerTakesEachReadAsText()
         {
-            var handler = new ServerRecorder();
+            var handler = new TcpRecorder();
             var server = await StartServer(new ConsoleTcpServerChannel(), handler);
-            using var peer = new TcpClient();
-            await peer.ConnectAsync(IPAddress.Loopback, server.Port);
+            using TcpClient peer = await ConnectPeer(server.Port);
             NetworkStream stream = peer.GetStream();
 
             await stream.WriteAsync(Encoding.ASCII.GetBytes("status\r\n"));
@@ -135,10 +130,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task VmsServerTakesEachReadAsBytes()
         {
-            var handler = new ServerRecorder();
+            var handler = new TcpRecorder();
             var server = await StartServer(new VmsTcpServerChannel(), handler);
-            using var peer = new TcpClient();
-            await peer.ConnectAsync(IPAddress.Loopback, server.Port);
+            using TcpClient peer = await ConnectPeer(server.Port);
             NetworkStream stream = peer.GetStream();
 
             await stream.WriteAsync(new byte[] { 0x02, 0x00, 0x41, 0x03 });

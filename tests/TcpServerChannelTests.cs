@@ -14,22 +14,17 @@ namespace DRAVEVIA.CIU.Channels.Tests
     {
         private static ConsoleMsg Text(string text) => new ConsoleMsg { Text = text };
 
-        private static async Task<NetworkStream> Connect(TcpClient peer, int port)
-        {
-            await peer.ConnectAsync(IPAddress.Loopback, port);
-            return peer.GetStream();
-        }
-
         [Fact]
         public async Task ServerListsSendsToAndClosesClientsById()
         {
-            var handler = new ServerRecorder();
+            var handler = new TcpRecorder();
             var server = await StartServer(new ConsoleTcpServerChannel(), handler);
             Assert.Empty(server.BrowserClient());
-            using TcpClient peerA = new TcpClient(), peerB = new TcpClient();
-            NetworkStream streamA = await Connect(peerA, server.Port);
+            using TcpClient peerA = await ConnectPeer(server.Port);
+            NetworkStream streamA = peerA.GetStream();
             Assert.True(await Eventually(() => server.BrowserClient().Count == 1));
-            NetworkStream streamB = await Connect(peerB, server.Port);
+            using TcpClient peerB = await ConnectPeer(server.Port);
+            NetworkStream streamB = peerB.GetStream();
             Assert.True(await Eventually(() => server.BrowserClient().Count == 2));
             var idA = handler.Clients.ElementAt(0);
             var idB = handler.Clients.ElementAt(1);
@@ -52,7 +47,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task ServerReportsStartAndStopAndListensAgainAfterRelistenInterval()
         {
-            var handler = new ServerRecorder();
+            var handler = new TcpRecorder();
             var server = await StartServer(new TdspTcpServerChannel { RelistenInterval = 1500 }, handler);
             Assert.True(server.IsStarted());
             Assert.Equal(1, handler.Starts);
@@ -67,8 +62,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
             await server.RestartAsync();
             Assert.True(server.IsStarted());
             Assert.Equal(2, handler.Starts);
-            using var peer = new TcpClient();
-            await Connect(peer, server.Port);
+            using TcpClient peer = await ConnectPeer(server.Port);
             Assert.True(await Eventually(() => server.BrowserClient().Count == 1));
 
             await server.StopAsync();
@@ -79,10 +73,10 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task LibuvServerServesClients()
         {
-            var handler = new ServerRecorder();
+            var handler = new TcpRecorder();
             var server = await StartServer(new TdspTcpServerChannel { UseLibuv = true }, handler);
             Assert.True(server.IsStarted());
-            var clientHandler = new ClientRecorder();
+            var clientHandler = new TcpRecorder();
             var client = await StartClient(new TdspTcpClientChannel(), server.Port, clientHandler);
 
             await client.SendMessageAsync(new TdspMsg { Header = new byte[] { 1, 2, 3, 4 }, Body = new byte[] { 5 } });
@@ -94,10 +88,10 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task ServerClosesIdleConnection()
         {
-            var handler = new ServerRecorder();
+            var handler = new TcpRecorder();
             var server = await StartServer(new VmsTcpServerChannel { ReaderIdleTime = 1 }, handler);
-            using var peer = new TcpClient();
-            NetworkStream stream = await Connect(peer, server.Port);
+            using TcpClient peer = await ConnectPeer(server.Port);
+            NetworkStream stream = peer.GetStream();
 
             Assert.True(await IsClosedByPeer(stream));
             Assert.True(await Eventually(() => handler.Inactives == 1));

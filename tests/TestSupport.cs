@@ -57,6 +57,13 @@ namespace DRAVEVIA.CIU.Channels.Tests
             return frame;
         }
 
+        public static async Task<TcpClient> ConnectPeer(int port)
+        {
+            var peer = new TcpClient();
+            await peer.ConnectAsync(IPAddress.Loopback, port);
+            return peer;
+        }
+
         public static async Task<byte[]> ReadExactly(NetworkStream stream, int count)
         {
             byte[] buffer = new byte[count];
@@ -92,7 +99,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
         /// <summary>
         /// Fills in a free port (when none is set), a hex dump of what arrives, the handler and a logger.
         /// </summary>
-        protected async Task<T> StartServer<T>(T server, ServerRecorder handler) where T : TcpServerChannel
+        protected async Task<T> StartServer<T>(T server, TcpRecorder handler) where T : TcpServerChannel
         {
             server.Port = server.Port == 0 ? TestSupport.FreePort() : server.Port;
             server.HexDumpDecoderBuffer = HexDumpType.Hex;
@@ -104,7 +111,7 @@ namespace DRAVEVIA.CIU.Channels.Tests
             return server;
         }
 
-        protected async Task<T> StartClient<T>(T client, int port, ClientRecorder handler) where T : TcpClientChannel
+        protected async Task<T> StartClient<T>(T client, int port, TcpRecorder handler) where T : TcpClientChannel
         {
             client.Host = "127.0.0.1";
             client.Port = port;
@@ -115,6 +122,18 @@ namespace DRAVEVIA.CIU.Channels.Tests
             client.Initialize();
             await client.StartAsync();
             return client;
+        }
+
+        /// <summary>
+        /// Starts the client against a plain socket listener and returns the accepted peer.
+        /// </summary>
+        protected async Task<TcpClient> StartClientWithPeer(TcpClientChannel client, TcpRecorder handler)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            m_Stops.Add(() => Task.Run(listener.Stop));
+            await StartClient(client, ((IPEndPoint)listener.LocalEndpoint).Port, handler);
+            return await listener.AcceptTcpClientAsync();
         }
 
         protected void StopAfterTest(Func<Task> stop) => m_Stops.Add(stop);
@@ -130,7 +149,10 @@ namespace DRAVEVIA.CIU.Channels.Tests
         }
     }
 
-    public class ServerRecorder : ITcpServerChannelHandler
+    /// <summary>
+    /// Records what a TCP server or client channel hands to its handler.
+    /// </summary>
+    public class TcpRecorder : ITcpServerChannelHandler, ITcpClientChannelHandler
     {
         public int Starts;
         public int Stops;
@@ -145,27 +167,6 @@ namespace DRAVEVIA.CIU.Channels.Tests
         public void ServerStop() => Interlocked.Increment(ref Stops);
 
         public void ChannelActive(IChannelHandlerContext context) => Clients.Enqueue(context.Channel.Id);
-
-        public void ChannelInactive(IChannelHandlerContext context) => Interlocked.Increment(ref Inactives);
-
-        public void ChannelReceive(IChannelHandlerContext context, object message) => Received.Enqueue(message);
-
-        public bool ChannelException(IChannelHandlerContext context, Exception exception)
-        {
-            Exceptions.Enqueue(exception);
-            return KeepOnException;
-        }
-    }
-
-    public class ClientRecorder : ITcpClientChannelHandler
-    {
-        public int Actives;
-        public int Inactives;
-        public ConcurrentQueue<object> Received = new ConcurrentQueue<object>();
-        public ConcurrentQueue<Exception> Exceptions = new ConcurrentQueue<Exception>();
-        public bool KeepOnException = true;
-
-        public void ChannelActive(IChannelHandlerContext context) => Interlocked.Increment(ref Actives);
 
         public void ChannelInactive(IChannelHandlerContext context) => Interlocked.Increment(ref Inactives);
 
