@@ -43,14 +43,14 @@ namespace DRAVEVIA.CIU.Channels.Tests
             using TcpClient peer = await StartClientWithPeer(client, handler);
             NetworkStream stream = peer.GetStream();
 
-            byte[] frames = Frame(HeaderA, Encoding.ASCII.GetBytes("first"), true).Concat(Frame(HeaderB, Encoding.ASCII.GetBytes("second frame"), true)).ToArray();
+            byte[] frames = Frame(HeaderA, Encoding.ASCII.GetBytes("first")).Concat(Frame(HeaderB, Encoding.ASCII.GetBytes("second frame"))).ToArray();
             await stream.WriteAsync(frames);
             Assert.True(await Eventually(() => handler.Received.Count == 2));
             AssertMessage(handler.Received.ElementAt(0), messageType, HeaderA, "first");
             AssertMessage(handler.Received.ElementAt(1), messageType, HeaderB, "second frame");
 
             await client.SendMessageAsync(NewMessage(messageType, HeaderB, "answer"));
-            byte[] expected = Frame(HeaderB, Encoding.ASCII.GetBytes("answer"), true);
+            byte[] expected = Frame(HeaderB, Encoding.ASCII.GetBytes("answer"));
             Assert.Equal(expected, await ReadExactly(stream, expected.Length));
         }
 
@@ -102,13 +102,13 @@ namespace DRAVEVIA.CIU.Channels.Tests
             using TcpClient peer = await ConnectPeer(server.Port);
             NetworkStream stream = peer.GetStream();
 
-            await stream.WriteAsync(Frame(HeaderA, Encoding.ASCII.GetBytes("rms one"), true).Concat(Frame(HeaderB, new byte[] { 0, 255 }, true)).ToArray());
+            await stream.WriteAsync(Frame(HeaderA, Encoding.ASCII.GetBytes("rms one")).Concat(Frame(HeaderB, new byte[] { 0, 255 })).ToArray());
             Assert.True(await Eventually(() => handler.Received.Count == 2));
             AssertMessage(handler.Received.ElementAt(0), typeof(RmsMsg), HeaderA, "rms one");
             Assert.Equal(new byte[] { 0, 255 }, ((RmsMsg)handler.Received.ElementAt(1)).Body);
 
             await server.SendMessageAsync(handler.Clients.Single(), new RmsMsg { Header = HeaderB, Body = new byte[] { 1, 2, 3 } });
-            Assert.Equal(Frame(HeaderB, new byte[] { 1, 2, 3 }, true), await ReadExactly(stream, 9));
+            Assert.Equal(Frame(HeaderB, new byte[] { 1, 2, 3 }), await ReadExactly(stream, 9));
         }
 
         [Fact]

@@ -44,11 +44,11 @@ namespace DRAVEVIA.CIU.Channels.Tests
         }
 
         /// <summary>
-        /// A frame: 4 header bytes, the big-endian length, then the body.
+        /// A frame: 4 header bytes, the big-endian length of the whole frame, then the body.
         /// </summary>
-        public static byte[] Frame(byte[] header, byte[] body, bool lengthCountsWholeFrame)
+        public static byte[] Frame(byte[] header, byte[] body)
         {
-            int length = lengthCountsWholeFrame ? 6 + body.Length : body.Length;
+            int length = 6 + body.Length;
             byte[] frame = new byte[6 + body.Length];
             header.CopyTo(frame, 0);
             frame[4] = (byte)(length >> 8);
