@@ -29,6 +29,7 @@ namespace DRAVEVIA.CIU.Channels
                 // Drops any partially written bytes so a truncated message is not flushed.
                 output.Clear();
                 context.FireExceptionCaught(e);
+                throw;
             }
             catch (Exception e)
             {
@@ -36,6 +37,7 @@ namespace DRAVEVIA.CIU.Channels
                 // Other exceptions are wrapped so downstream handlers only need to recognise
                 // EncoderException.
                 context.FireExceptionCaught(new EncoderException(e.Message, e));
+                throw;
             }
         }
     }

@@ -26,7 +26,9 @@ namespace DRAVEVIA.CIU.Channels
             }
             catch (EncoderException e)
             {
+                output.Clear();
                 context.FireExceptionCaught(e);
+                throw;
             }
             catch (Exception e)
             {
@@ -34,6 +36,7 @@ namespace DRAVEVIA.CIU.Channels
                 output.Clear();
                 // Other exceptions are wrapped as EncoderException for a single handling path.
                 context.FireExceptionCaught(new EncoderException(e.Message, e));
+                throw;
             }
         }
     }

@@ -19,7 +19,7 @@ namespace DRAVEVIA.CIU.Channels
             m_Bootstrap.Option(ChannelOption.SoBacklog, 100);
             // A positive BufferSize fixes the size of every read. Zero or a negative value keeps
             // the default allocator.
-            if (BufferSize > 0) m_Bootstrap.Option(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
+            if (BufferSize > 0) m_Bootstrap.ChildOption(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
 
             // logging
             if (GlobalSettings.AppSettings.EnableInternalLogger)

@@ -29,12 +29,14 @@ namespace DRAVEVIA.CIU.Channels
                 // Drops partial output so a truncated message is not sent.
                 output.Clear();
                 context.FireExceptionCaught(e);
+                throw;
             }
             catch (Exception e)
             {
                 output.Clear();
                 // Other exceptions are wrapped as EncoderException for a single handling path.
                 context.FireExceptionCaught(new EncoderException(e.Message, e));
+                throw;
             }
         }
 

@@ -20,7 +20,7 @@ namespace DRAVEVIA.CIU.Channels
             m_Bootstrap.Option(ChannelOption.SoBacklog, 100);
             // A positive BufferSize fixes the read size, which also bounds how much one decode
             // call receives.
-            if (BufferSize > 0) m_Bootstrap.Option(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
+            if (BufferSize > 0) m_Bootstrap.ChildOption(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
 
             // logging
             if (GlobalSettings.AppSettings.EnableInternalLogger)

@@ -240,8 +240,10 @@ namespace DRAVEVIA.CIU.Channels
         public void Publish(string transId, string payload)
         {
             // Throws instead of queueing, so callers must handle a disconnected state themselves.
-            if (!IsConnected()) throw new ChannelNotActiveException("Esb channel is not connected.");
-            int ret = m_Client.TryPublishMessage(transId, payload);
+            // The client is read once, since a disconnect on another thread may null m_Client.
+            ESBClient client = m_Client;
+            if (client == null || !IsConnected()) throw new ChannelNotActiveException("Esb channel is not connected.");
+            int ret = client.TryPublishMessage(transId, payload);
             // A negative result drops the connection, so a later ReconnectAsync can rebuild it,
             // and the failure is reported to the caller.
             if (ret < 0)
@@ -254,9 +256,10 @@ namespace DRAVEVIA.CIU.Channels
         }
         public void Publish(string transId, byte[] payload)
         {
-            if (!IsConnected()) throw new ChannelNotActiveException("Esb channel is not connected.");
+            ESBClient client = m_Client;
+            if (client == null || !IsConnected()) throw new ChannelNotActiveException("Esb channel is not connected.");
             // Same result handling as the string overload.
-            int ret = m_Client.TryPublishMessage(transId, payload);
+            int ret = client.TryPublishMessage(transId, payload);
             if (ret < 0)
             {
                 _ = DisconnectAsync();

@@ -129,8 +129,9 @@ namespace DRAVEVIA.CIU.Channels
             catch (Exception ex)
             {
                 Logger.Error("Mqtt client connect fail.", ex);
-                // The in-progress flag is still set here, so this DisconnectAsync call returns at
-                // its guard and the client object from this attempt is left in place.
+                // Releases the in-progress flag first, so DisconnectAsync closes and drops the
+                // client from this attempt instead of returning at its guard.
+                m_IsConnectHandling = false;
                 await DisconnectAsync();
             }
             finally
@@ -405,14 +406,17 @@ namespace DRAVEVIA.CIU.Channels
 
         public void Publish(string transId, string payload)
         {
-            Publish(transId, System.Text.Encoding.ASCII.GetBytes(payload));
+            Publish(transId, System.Text.Encoding.UTF8.GetBytes(payload));
         }
 
         public void Publish(string transId, byte[] payload)
         {
             // Blocks for at most 6 seconds; when the wait times out, the publish keeps running and
-            // its result and exceptions are not observed here.
-            PublishAsync(transId, payload).Wait(6000);
+            // the caller gets a TimeoutException.
+            if (!PublishAsync(transId, payload).Wait(6000))
+            {
+                throw new TimeoutException("Mqtt client publish timeout.");
+            }
         }
 
         public async Task PublishAsync(string transId, byte[] payload)

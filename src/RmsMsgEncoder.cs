@@ -26,11 +26,13 @@ namespace DRAVEVIA.CIU.Channels
                 // Partially written bytes are discarded so a half-encoded message is never sent.
                 output.Clear();
                 context.FireExceptionCaught(ex);
+                throw;
             }
             catch (System.Exception ex)
             {
                 output.Clear();
                 context.FireExceptionCaught(new EncoderException(ex.Message, ex));
+                throw;
             }
         }
     }

@@ -15,7 +15,7 @@ namespace DRAVEVIA.CIU.Channels
 
             if (BufferSize > 0)
             {
-                _ = m_Bootstrap.Option(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
+                _ = m_Bootstrap.ChildOption(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
             }
 
             if (GlobalSettings.AppSettings.EnableInternalLogger)

@@ -241,8 +241,9 @@ namespace DRAVEVIA.CIU.Channels
             catch (Exception e)
             {
                 Logger.Error("Tcp server start fail.", e);
-                // Clears any partial state after a failed bind; if m_BoundChannel is null it
-                // returns at once.
+                // Releases the flag first so CloseServerAsync closes a channel that did bind; if
+                // m_BoundChannel is null it returns at once.
+                m_IsStartHandling = false;
                 await CloseServerAsync();
             }
             finally
@@ -259,8 +260,7 @@ namespace DRAVEVIA.CIU.Channels
         /// </summary>
         public async Task CloseServerAsync()
         {
-            // Returns without closing while a start is in progress, so the StartServerAsync
-            // failure path, which still holds the flag, skips this cleanup.
+            // Returns without closing while a start or another close is in progress.
             lock (m_StartLocker)
             {
                 if (m_BoundChannel == null)
@@ -472,9 +472,9 @@ namespace DRAVEVIA.CIU.Channels
                 Logger.Warn("Channel " + chanelId + " inactive handler fail, " + e.Message + ".");
             }
 
-            // m_ClientGroups is set in OnChannelActive, which runs before this for the same
-            // channel.
-            if (m_ClientGroups.Remove(context.Channel))
+            // m_ClientGroups is still null when the first ChannelActive handler threw before
+            // creating it.
+            if (m_ClientGroups?.Remove(context.Channel) == true)
             {
                 Logger.Info("Channel " + chanelId + " removed.");
             }

@@ -43,11 +43,13 @@ namespace DRAVEVIA.CIU.Channels
                 // Dropping partly written bytes keeps a half-encoded message off the wire.
                 output.Clear();
                 context.FireExceptionCaught(e);
+                throw;
             }
             catch (Exception e)
             {
                 output.Clear();
                 context.FireExceptionCaught(new EncoderException(e.Message, e));
+                throw;
             }
         }
 

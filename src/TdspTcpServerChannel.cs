@@ -23,7 +23,7 @@ namespace DRAVEVIA.CIU.Channels
             {
                 // A positive BufferSize gives a fixed receive buffer per read; zero or less keeps
                 // the default allocator.
-                m_Bootstrap.Option(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
+                m_Bootstrap.ChildOption(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
             }
 
             if (GlobalSettings.AppSettings.EnableInternalLogger)

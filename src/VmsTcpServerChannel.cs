@@ -21,7 +21,7 @@ namespace DRAVEVIA.CIU.Channels
             m_Bootstrap.Option(ChannelOption.SoBacklog, 100);
             if (BufferSize > 0)
             {
-                m_Bootstrap.Option(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
+                m_Bootstrap.ChildOption(ChannelOption.RcvbufAllocator, new FixedRecvByteBufAllocator(BufferSize));
             }
 
             if (GlobalSettings.AppSettings.EnableInternalLogger)

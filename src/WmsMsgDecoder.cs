@@ -24,7 +24,7 @@ namespace DRAVEVIA.CIU.Channels
             // ToString does not move the reader index, so the frame stays readable until the Clear
             // below. JsonObjectDecoder ahead in the pipeline means each input holds exactly one
             // JSON object.
-            var s = input.ToString(Encoding.ASCII);
+            var s = input.ToString(Encoding.UTF8);
             Logger.Info($"Receive:{s}");
             try
             {

@@ -32,11 +32,13 @@ namespace DRAVEVIA.CIU.Channels
                 // Drops any partly written bytes so a failed message sends nothing.
                 output.Clear();
                 context.FireExceptionCaught(e);
+                throw;
             }
             catch (Exception e)
             {
                 output.Clear();
                 context.FireExceptionCaught(new EncoderException(e.Message, e));
+                throw;
             }
         }
     }

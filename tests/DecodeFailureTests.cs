@@ -23,9 +23,9 @@ namespace DRAVEVIA.CIU.Channels.Tests
             await stream.WriteAsync(Encoding.ASCII.GetBytes("{\"trans_id\":1,\"payload\":\"p\"}"));
             Assert.True(await Eventually(() => handler.Exceptions.Count == 1));
             Assert.IsType<DecoderException>(handler.Exceptions.Single());
-            await stream.WriteAsync(Encoding.ASCII.GetBytes("{\"trans_id\":\"T9\",\"payload\":\"kept\"}"));
+            await stream.WriteAsync(Encoding.UTF8.GetBytes("{\"trans_id\":\"T9\",\"payload\":\"kept 已收\"}"));
             Assert.True(await Eventually(() => handler.Received.Count == 1));
-            Assert.Equal("kept", ((WmsMsg)handler.Received.Single()).Payload);
+            Assert.Equal("kept 已收", ((WmsMsg)handler.Received.Single()).Payload);
 
             handler.KeepOnException = false;
             await stream.WriteAsync(Encoding.ASCII.GetBytes("{\"trans_id\":[]}"));

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -61,6 +62,33 @@ namespace DRAVEVIA.CIU.Channels.Tests
             Assert.Equal(new byte[] { 0, 200, 7 }, subscriber.Received.ElementAt(1).Message);
             await Task.Delay(200);
             Assert.Equal(2, subscriber.Received.Count);
+        }
+
+        [Fact]
+        public async Task PublishFailsWhenTheBrokerHoldsItPastSixSeconds()
+        {
+            int port = FreePort();
+            MqttServer broker = await StartBroker(port);
+            var release = new TaskCompletionSource();
+            broker.InterceptingPublishAsync += e => Task.WhenAny(release.Task, Task.Delay(15000));
+            MqttClientChannel publisher = await Connect(port, "publisher", new MqRecorder());
+            publisher.Publish(Topic, "first");
+
+            Assert.Throws<TimeoutException>(() => publisher.Publish(Topic, new byte[32 * 1024 * 1024]));
+            release.SetResult();
+        }
+
+        [Fact]
+        public async Task FailedSubscribeClosesTheBrokerConnection()
+        {
+            int port = FreePort();
+            MqttServer broker = await StartBroker(port);
+            var handler = new MqRecorder();
+            MqttClientChannel channel = await Connect(port, "subscriber", handler, "");
+
+            Assert.False(channel.IsConnected());
+            Assert.Equal(1, handler.Inactives);
+            Assert.True(await Eventually(() => broker.GetClientsAsync().Result.Count == 0));
         }
 
         [Fact]

@@ -79,15 +79,17 @@ namespace DRAVEVIA.CIU.Channels.Tests
         [Fact]
         public async Task EncodeFailureReachesHandlerAndFalseClosesTheLink()
         {
-            var handler = new TcpRecorder { KeepOnException = false };
+            var handler = new TcpRecorder { KeepOnException = true };
             var client = new TdspTcpClientChannel();
             using TcpClient peer = await StartClientWithPeer(client, handler);
+            var bad = new TdspMsg { Header = null, Body = new byte[] { 1 } };
 
-            // The link may close before the write completes, failing the send as well.
-            await Record.ExceptionAsync(() => client.SendMessageAsync(new TdspMsg { Header = null, Body = new byte[] { 1 } }));
-
-            Assert.True(await Eventually(() => handler.Exceptions.Count == 1));
+            await Assert.ThrowsAsync<EncoderException>(() => client.SendMessageAsync(bad));
             Assert.IsType<EncoderException>(handler.Exceptions.Single());
+            Assert.True(client.IsConnected());
+
+            handler.KeepOnException = false;
+            await Assert.ThrowsAsync<EncoderException>(() => client.SendMessageAsync(bad));
             Assert.True(await IsClosedByPeer(peer.GetStream()));
         }
     }

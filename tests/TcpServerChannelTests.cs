@@ -71,6 +71,17 @@ namespace DRAVEVIA.CIU.Channels.Tests
         }
 
         [Fact]
+        public async Task FailingServerStartHandlerLeavesTheServerClosed()
+        {
+            var handler = new TcpRecorder { ThrowOnServerStart = true };
+            var server = await StartServer(new TdspTcpServerChannel(), handler);
+
+            Assert.False(server.IsStarted());
+            Assert.Equal(1, handler.Stops);
+            await Assert.ThrowsAsync<SocketException>(() => ConnectPeer(server.Port));
+        }
+
+        [Fact]
         public async Task LibuvServerServesClients()
         {
             var handler = new TcpRecorder();

@@ -161,8 +161,16 @@ namespace DRAVEVIA.CIU.Channels.Tests
         public ConcurrentQueue<object> Received = new ConcurrentQueue<object>();
         public ConcurrentQueue<Exception> Exceptions = new ConcurrentQueue<Exception>();
         public bool KeepOnException = true;
+        public bool ThrowOnServerStart;
 
-        public void ServerStart() => Interlocked.Increment(ref Starts);
+        public void ServerStart()
+        {
+            Interlocked.Increment(ref Starts);
+            if (ThrowOnServerStart)
+            {
+                throw new InvalidOperationException("Handler fails.");
+            }
+        }
 
         public void ServerStop() => Interlocked.Increment(ref Stops);
 
