@@ -4,7 +4,6 @@ using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Channels;
 using DotNetty.Transport.Channels.Sockets;
 using DRAVEVIA.CIU.Common;
-using DRAVEVIA.CIU.Logging;
 
 namespace DRAVEVIA.CIU.Channels
 {

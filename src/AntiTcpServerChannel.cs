@@ -2,7 +2,6 @@ using DotNetty.Codecs;
 using DotNetty.Handlers.Logging;
 using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Channels;
-using DotNetty.Transport.Channels.Sockets;
 using DRAVEVIA.CIU.Common;
 
 namespace DRAVEVIA.CIU.Channels

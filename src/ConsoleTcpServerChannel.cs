@@ -1,10 +1,7 @@
-using DotNetty.Codecs;
 using DotNetty.Handlers.Logging;
 using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Channels;
-using DotNetty.Transport.Channels.Sockets;
 using DRAVEVIA.CIU.Common;
-using DRAVEVIA.CIU.Logging;
 
 namespace DRAVEVIA.CIU.Channels
 {

@@ -1,7 +1,6 @@
 using DotNetty.Buffers;
 using DotNetty.Codecs;
 using DotNetty.Transport.Channels;
-using System;
 using DRAVEVIA.CIU.Common;
 using DRAVEVIA.CIU.Logging;
 using DRAVEVIA.CIU.Message;

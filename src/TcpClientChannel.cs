@@ -1,10 +1,7 @@
-using DotNetty.Buffers;
-using DotNetty.Codecs;
 using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Bootstrapping;
 using DotNetty.Transport.Channels;
 using DotNetty.Transport.Channels.Sockets;
-using DotNetty.Transport.Libuv;
 using System;
 using System.Net;
 using System.Threading.Tasks;

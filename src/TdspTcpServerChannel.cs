@@ -1,8 +1,6 @@
 using DotNetty.Codecs;
 using DotNetty.Handlers.Logging;
 using DotNetty.Transport.Channels;
-using DotNetty.Transport.Channels.Sockets;
-using System.Net.Sockets;
 using DRAVEVIA.CIU.Common;
 
 namespace DRAVEVIA.CIU.Channels

@@ -1,9 +1,5 @@
-using System.Net.Sockets;
-using DotNetty.Buffers;
-using DotNetty.Codecs;
 using DotNetty.Handlers.Logging;
 using DotNetty.Transport.Channels;
-using DotNetty.Transport.Channels.Sockets;
 using DRAVEVIA.CIU.Common;
 
 namespace DRAVEVIA.CIU.Channels

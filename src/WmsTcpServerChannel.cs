@@ -1,7 +1,6 @@
 using DotNetty.Codecs.Json;
 using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Channels;
-using DotNetty.Transport.Channels.Sockets;
 using DRAVEVIA.CIU.Common;
 
 namespace DRAVEVIA.CIU.Channels
