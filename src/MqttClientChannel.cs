@@ -3,6 +3,7 @@ using MQTTnet.Client;
 using MQTTnet.Client.Connecting;
 using MQTTnet.Client.Disconnecting;
 using MQTTnet.Client.Options;
+using MQTTnet.Client.Publishing;
 using MQTTnet.Client.Receiving;
 using MQTTnet.Protocol;
 using System;
@@ -48,7 +49,7 @@ namespace DRAVEVIA.CIU.Channels
 
         public CiuLogger Logger { get; set; }
 
-        #region IChannel<IMqCliChannelHandler> 成员
+        #region IMqChannel 成员
 
         public bool IsConnected()
         {
@@ -118,13 +119,13 @@ namespace DRAVEVIA.CIU.Channels
                 m_Client.DisconnectedHandler = new MqttClientDisconnectedHandlerDelegate(Disconnected);
                 m_Client.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate(MqttApplicationMessageReceived);
                 await m_Client.ConnectAsync(m_Options);
-                Logger.Info($"Mqtt client connected 0.");
+                Logger.Info("Mqtt client connected 0.");
                 await SubscribeAsync();
                 // Marked connected only after subscribing succeeds, so a failed subscribe counts
                 // as a failed connect and goes through DisconnectAsync.
                 m_IsConnected = true;
                 m_ConnCount = 0;
-                Logger.Info($"Mqtt client connected.");
+                Logger.Info("Mqtt client connected.");
             }
             catch (Exception ex)
             {
@@ -190,7 +191,7 @@ namespace DRAVEVIA.CIU.Channels
                 m_Client = null;
                 m_IsConnectHandling = false;
                 OnChannelInactive();
-                Logger.Info($"Mqtt client disconnect.");
+                Logger.Info("Mqtt client disconnect.");
             }
         }
 
@@ -238,13 +239,6 @@ namespace DRAVEVIA.CIU.Channels
                 Logger.Warn("Impossible, Now mqtt client only support subscribe 1 topic.");
             }
 
-            byte[] qos = new byte[SubscribeTopics.Length];
-
-            for (int i = 0; i < SubscribeTopics.Length; i++)
-            {
-                qos[i] = SubscribeQosLevels;
-            }
-
             await m_Client.SubscribeAsync(SubscribeTopics[0], CreateQualityOfServiceLevel(SubscribeQosLevels));
             Logger.Info($"Mqtt client subscribed topics of {string.Join(",", SubscribeTopics)}.");
         }
@@ -262,7 +256,7 @@ namespace DRAVEVIA.CIU.Channels
             }
 
             await m_Client.UnsubscribeAsync(SubscribeTopics);
-            Logger.Info($"Mqtt channel unsubscribe.");
+            Logger.Info("Mqtt channel unsubscribe.");
         }
 
         /// <summary>
@@ -290,7 +284,7 @@ namespace DRAVEVIA.CIU.Channels
 
         private Task Connected(MqttClientConnectedEventArgs arg)
         {
-            Logger.Info($"Mqtt client connected.");
+            Logger.Info("Mqtt client connected.");
 
             try
             {
@@ -326,7 +320,7 @@ namespace DRAVEVIA.CIU.Channels
                 Logger.Error("Handle channel active fail..", ex);
                 // Rethrown so that Connected passes the failure on to OnChannelException, which
                 // may disconnect.
-                throw ex;
+                throw;
             }
         }
 
@@ -342,20 +336,20 @@ namespace DRAVEVIA.CIU.Channels
             }
         }
 
-        private void MqttApplicationMessageReceived(MqttApplicationMessageReceivedEventArgs obj)
+        private void MqttApplicationMessageReceived(MqttApplicationMessageReceivedEventArgs eventArgs)
         {
-            if (obj.ApplicationMessage == null ||
-                string.IsNullOrEmpty(obj.ApplicationMessage.Topic) ||
-                obj.ApplicationMessage.Payload == null)
+            if (eventArgs.ApplicationMessage == null ||
+                string.IsNullOrEmpty(eventArgs.ApplicationMessage.Topic) ||
+                eventArgs.ApplicationMessage.Payload == null)
             {
                 Logger.Warn("Subscribe topic or message can not be null or empty.");
                 return;
             }
 
-            Logger.Info($"Subscribe {obj.ApplicationMessage.Topic}:{ByteUtils.HexDump(obj.ApplicationMessage.Payload)}");
+            Logger.Info($"Subscribe {eventArgs.ApplicationMessage.Topic}:{ByteUtils.HexDump(eventArgs.ApplicationMessage.Payload)}");
             try
             {
-                OnChannelRead(obj.ApplicationMessage.Topic, obj.ApplicationMessage.Payload);
+                OnChannelRead(eventArgs.ApplicationMessage.Topic, eventArgs.ApplicationMessage.Payload);
             }
             catch (Exception ex)
             {
@@ -369,9 +363,9 @@ namespace DRAVEVIA.CIU.Channels
             {
                 ChannelHandler.ChannelReceive(transId, payload);
             }
-            catch (ChannelHandlerException ex)
+            catch (ChannelHandlerException)
             {
-                throw ex;
+                throw;
             }
             catch (Exception ex)
             {
@@ -395,12 +389,12 @@ namespace DRAVEVIA.CIU.Channels
                     return;
                 }
 
-                DisconnectAsync();
+                _ = DisconnectAsync();
             }
             catch (Exception ex)
             {
                 Logger.Warn("Channel exception handle fail.", ex);
-                DisconnectAsync();
+                _ = DisconnectAsync();
             }
         }
 
@@ -426,7 +420,7 @@ namespace DRAVEVIA.CIU.Channels
                 throw new ChannelNotActiveException("Mqtt channel is not connected.");
             }
 
-            MQTTnet.Client.Publishing.MqttClientPublishResult result = await m_Client.PublishAsync(transId, payload);
+            MqttClientPublishResult result = await m_Client.PublishAsync(transId, payload);
             Logger.Info($"Publish {transId} {result.ReasonCode} - {result.ReasonString}");
         }
         #endregion
