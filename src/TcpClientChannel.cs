@@ -143,7 +143,7 @@ namespace DRAVEVIA.CIU.Channels
             }
             catch (Exception ex)
             {
-                Logger.Error($"Tcp client connect fail.", ex);
+                Logger.Error("Tcp client connect fail.", ex);
                 // The in-progress flag is still set here, so this call returns at its guard
                 // without closing anything.
                 await DisconnectAsync();

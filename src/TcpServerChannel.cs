@@ -1,3 +1,4 @@
+using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Bootstrapping;
 using DotNetty.Transport.Channels;
 using DotNetty.Transport.Channels.Groups;
@@ -43,7 +44,7 @@ namespace DRAVEVIA.CIU.Channels
         /// <summary>
         /// Client channels group.
         /// </summary>
-        private IChannelGroup m_ClientGroups;
+        private IChannelGroup m_ClientGroup;
         /// <summary>
         /// Counts consecutive start attempts for the log; reset to zero after a successful bind.
         /// </summary>
@@ -342,15 +343,15 @@ namespace DRAVEVIA.CIU.Channels
         public async Task CloseAllClientAsync()
         {
             // Local copy so a concurrent group creation does not change the reference mid-call.
-            IChannelGroup groups = m_ClientGroups;
-            if (groups == null)
+            IChannelGroup group = m_ClientGroup;
+            if (group == null)
             {
                 return;
             }
 
             try
             {
-                await groups.CloseAsync();
+                await group.CloseAsync();
             }
             catch (Exception e)
             {
@@ -359,7 +360,7 @@ namespace DRAVEVIA.CIU.Channels
             finally
             {
                 // Cleared even if closing failed, so no stale channels stay findable by id.
-                groups.Clear();
+                group.Clear();
             }
         }
 
@@ -368,24 +369,24 @@ namespace DRAVEVIA.CIU.Channels
         /// </summary>
         public async Task CloseClientAsync(IChannelId id)
         {
-            IChannelGroup groups = m_ClientGroups;
-            if (groups == null)
+            IChannelGroup group = m_ClientGroup;
+            if (group == null)
             {
                 return;
             }
 
-            IChannel ch = groups.Find(id);
-            if (ch == null)
+            IChannel channel = group.Find(id);
+            if (channel == null)
             {
                 return;
             }
 
-            if (!ch.Active)
+            if (!channel.Active)
             {
                 return;
             }
 
-            await ch.CloseAsync();
+            await channel.CloseAsync();
         }
 
         /// <summary>
@@ -427,30 +428,30 @@ namespace DRAVEVIA.CIU.Channels
         /// </summary>
         public void OnChannelActive(IChannelHandlerContext context)
         {
-            string chanelId = context.Channel.Id.AsShortText();
+            string channelId = context.Channel.Id.AsShortText();
             string remoteAddr = (context.Channel.RemoteAddress as IPEndPoint)?.ToString() ?? string.Empty;
-            Logger.Info("Channel " + chanelId + "-" + remoteAddr + " try connect.");
+            Logger.Info("Channel " + channelId + "-" + remoteAddr + " try connect.");
 
             ChannelHandler.ChannelActive(context);
 
-            IChannelGroup groups = m_ClientGroups;
-            if (groups == null)
+            IChannelGroup group = m_ClientGroup;
+            if (group == null)
             {
                 // Double-checked creation: the group is made once, on the executor of the first
                 // connected channel.
                 lock (this)
                 {
-                    if (m_ClientGroups == null)
+                    if (m_ClientGroup == null)
                     {
-                        m_ClientGroups = new DefaultChannelGroup(context.Executor);
+                        m_ClientGroup = new DefaultChannelGroup(context.Executor);
                     }
 
-                    groups = m_ClientGroups;
+                    group = m_ClientGroup;
                 }
             }
 
-            groups.Add(context.Channel);
-            Logger.Info("Channel " + chanelId + " added.");
+            group.Add(context.Channel);
+            Logger.Info("Channel " + channelId + " added.");
         }
 
         /// <summary>
@@ -458,8 +459,8 @@ namespace DRAVEVIA.CIU.Channels
         /// </summary>
         public void OnChannelInactive(IChannelHandlerContext context)
         {
-            string chanelId = context.Channel.Id.AsShortText();
-            Logger.Info("Channel " + chanelId + " inactive.");
+            string channelId = context.Channel.Id.AsShortText();
+            Logger.Info("Channel " + channelId + " inactive.");
 
             try
             {
@@ -467,14 +468,14 @@ namespace DRAVEVIA.CIU.Channels
             }
             catch (Exception e)
             {
-                Logger.Warn("Channel " + chanelId + " inactive handler fail, " + e.Message + ".");
+                Logger.Warn("Channel " + channelId + " inactive handler fail, " + e.Message + ".");
             }
 
-            // m_ClientGroups is still null when the first ChannelActive handler threw before
+            // m_ClientGroup is still null when the first ChannelActive handler threw before
             // creating it.
-            if (m_ClientGroups?.Remove(context.Channel) == true)
+            if (m_ClientGroup?.Remove(context.Channel) == true)
             {
-                Logger.Info("Channel " + chanelId + " removed.");
+                Logger.Info("Channel " + channelId + " removed.");
             }
         }
 
@@ -489,25 +490,25 @@ namespace DRAVEVIA.CIU.Channels
         /// <summary>
         /// OnChannelIdle事件处理.
         /// </summary>
-        public void OnChannelIdle(IChannelHandlerContext context, DotNetty.Handlers.Timeout.IdleStateEvent idle)
+        public void OnChannelIdle(IChannelHandlerContext context, IdleStateEvent idle)
         {
             // Every idle kind closes the connection; which of them fire depends on the three idle
             // times.
             Logger.Info(string.Format("Channel {0} idle timeout:{1}-{2}.", context.Channel?.Id?.AsShortText(), idle.State, idle.First));
             //读超时
-            if (idle.State == DotNetty.Handlers.Timeout.IdleState.ReaderIdle)
+            if (idle.State == IdleState.ReaderIdle)
             {
                 //信号收不到.
                 context.CloseAsync();
             }
             //写超时
-            else if (idle.State == DotNetty.Handlers.Timeout.IdleState.WriterIdle)
+            else if (idle.State == IdleState.WriterIdle)
             {
                 //信号没法发.
                 context.CloseAsync();
             }
             //读写超时
-            else if (idle.State == DotNetty.Handlers.Timeout.IdleState.AllIdle)
+            else if (idle.State == IdleState.AllIdle)
             {
                 context.CloseAsync();
             }
@@ -546,13 +547,13 @@ namespace DRAVEVIA.CIU.Channels
         {
             // Each failure case throws ChannelNotActiveException with its own message, so callers
             // can tell no group, unknown id and closed link apart.
-            IChannelGroup groups = m_ClientGroups;
-            if (groups == null)
+            IChannelGroup group = m_ClientGroup;
+            if (group == null)
             {
                 throw new ChannelNotActiveException("Channel " + id.AsShortText() + " is not added 0.");
             }
 
-            IChannel channel = groups.Find(id);
+            IChannel channel = group.Find(id);
             if (channel == null)
             {
                 throw new ChannelNotActiveException("Channel " + id.AsShortText() + " is not added.");
@@ -573,15 +574,15 @@ namespace DRAVEVIA.CIU.Channels
         {
             // Returns an empty list, never null, when no client has connected yet.
             List<string> clients = new List<string>();
-            IChannelGroup groups = m_ClientGroups;
-            if (groups == null)
+            IChannelGroup group = m_ClientGroup;
+            if (group == null)
             {
                 return clients;
             }
 
-            foreach (IChannel configChannel in groups.ToArray())
+            foreach (IChannel channel in group.ToArray())
             {
-                clients.Add(string.Format("{0}-{1}", configChannel.Id.AsShortText(), configChannel.RemoteAddress));
+                clients.Add(string.Format("{0}-{1}", channel.Id.AsShortText(), channel.RemoteAddress));
             }
 
             return clients;
