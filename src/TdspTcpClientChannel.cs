@@ -1,5 +1,6 @@
 using DotNetty.Codecs;
 using DotNetty.Handlers.Logging;
+using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Channels;
 using DotNetty.Transport.Channels.Sockets;
 using DRAVEVIA.CIU.Common;
@@ -27,13 +28,10 @@ namespace DRAVEVIA.CIU.Channels
                     pipeline.AddLast(new LoggingHandler());
                 }
 
-                pipeline.AddLast(new IChannelHandler[]
-                {
-                    new DotNetty.Handlers.Timeout.IdleStateHandler(
+                pipeline.AddLast(new IdleStateHandler(
                         ReaderIdleTime.ToTimeSpan(),
                         WriterIdleTime.ToTimeSpan(),
-                        AllIdleTime.ToTimeSpan())
-                });
+                        AllIdleTime.ToTimeSpan()));
 
                 // Max frame 65535 bytes; a 2-byte length field at offset 4 counts the whole frame,
                 // so adjustment -6 takes off the 6 header bytes; strip 0 leaves the header for the

@@ -1,5 +1,6 @@
 using DotNetty.Codecs;
 using DotNetty.Handlers.Logging;
+using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Channels;
 using DRAVEVIA.CIU.Common;
 
@@ -38,13 +39,10 @@ namespace DRAVEVIA.CIU.Channels
                     pipeline.AddLast(new LoggingHandler("SRV-CONN"));
                 }
 
-                pipeline.AddLast(new IChannelHandler[]
-                {
-                    new DotNetty.Handlers.Timeout.IdleStateHandler(
+                pipeline.AddLast(new IdleStateHandler(
                         ReaderIdleTime.ToTimeSpan(),
                         WriterIdleTime.ToTimeSpan(),
-                        AllIdleTime.ToTimeSpan())
-                });
+                        AllIdleTime.ToTimeSpan()));
 
                 // Same framing as the client: length at offset 4, 2 bytes, frame total including 6
                 // header bytes, max 65535.

@@ -1,4 +1,5 @@
 using DotNetty.Handlers.Logging;
+using DotNetty.Handlers.Timeout;
 using DotNetty.Transport.Channels;
 using DRAVEVIA.CIU.Common;
 
@@ -34,13 +35,10 @@ namespace DRAVEVIA.CIU.Channels
                     pipeline.AddLast(new LoggingHandler("SRV-CONN"));
                 }
 
-                pipeline.AddLast(new IChannelHandler[]
-                {
-                    new DotNetty.Handlers.Timeout.IdleStateHandler(
+                pipeline.AddLast(new IdleStateHandler(
                         ReaderIdleTime.ToTimeSpan(),
                         WriterIdleTime.ToTimeSpan(),
-                        AllIdleTime.ToTimeSpan())
-                });
+                        AllIdleTime.ToTimeSpan()));
                 
                 // No frame decoder sits ahead of this, unlike the Tdsp pipeline, so each read goes
                 // to the Vms decoder as received.
