@@ -3,7 +3,7 @@ using DotNetty.Transport.Channels;
 namespace DRAVEVIA.CIU.Channels
 {
     /// <summary>
-    /// networking message receiv handler interface
+    /// Networking message receive handler interface.
     /// </summary>
     public interface ITcpServerChannelHandler
     {

@@ -9,7 +9,7 @@ namespace DRAVEVIA.CIU.Channels
         /// The second argument chooses whether the task completes after the headers or after the
         /// full body is read.
         /// </summary>
-        Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption responseHeadersRead);
+        Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption completionOption);
         Task<HttpResponseMessage> SendUploadAsync(HttpRequestMessage request);
     }
 }

@@ -39,7 +39,7 @@ namespace DRAVEVIA.CIU.Channels
         }
 
         ///<summary>
-        /// Is called for each message of type {@link I}.
+        /// Is called for each received message.
         ///</summary>
         protected override void ChannelRead0(IChannelHandlerContext context, object message)
         {
@@ -56,7 +56,7 @@ namespace DRAVEVIA.CIU.Channels
         }
 
         ///<summary>
-        /// User event traiger.
+        /// User event trigger.
         ///</summary>
         public override void UserEventTriggered(IChannelHandlerContext context, object evt)
         {

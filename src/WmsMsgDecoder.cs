@@ -24,11 +24,11 @@ namespace DRAVEVIA.CIU.Channels
             // ToString does not move the reader index, so the frame stays readable until the Clear
             // below. JsonObjectDecoder ahead in the pipeline means each input holds exactly one
             // JSON object.
-            var s = input.ToString(Encoding.UTF8);
-            Logger.Info($"Receive:{s}");
+            var json = input.ToString(Encoding.UTF8);
+            Logger.Info($"Receive:{json}");
             try
             {
-                var msg = WmsMsg.Deserialize(s);
+                var msg = WmsMsg.Deserialize(json);
                 if (msg == null)
                 {
                     throw new DecoderException("Decode fail, Can not deserialize.");

@@ -23,9 +23,9 @@ namespace DRAVEVIA.CIU.Channels
             try
             {
                 // Logging comes after the write, so only messages that encoded are logged.
-                var s = message.Serialize();
-                output.WriteString(s, Encoding.ASCII);
-                Logger.Info($"Send {message.GetTransId()}:{s}");
+                var json = message.Serialize();
+                output.WriteString(json, Encoding.ASCII);
+                Logger.Info($"Send {message.GetTransId()}:{json}");
             }
             catch (EncoderException e)
             {
